@@ -49,7 +49,7 @@ public sealed class BalloonBurner : MonoBehaviour
     {
       // Only child renderers whose names carry the flame prefix are scaled and tinted; other
       // burner parts keep their size.
-      if (flame.name.StartsWith("Privavel_flame_"))
+      if (flame.name.StartsWith("Hrafn_flame_"))
         flames.Add(flame);
     }
 
