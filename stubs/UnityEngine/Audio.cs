@@ -27,10 +27,10 @@ namespace UnityEngine
         public float volume = 1f, spatialBlend;
         public bool playOnAwake = true, loop, bypassReverbZones, ignoreListenerPause;
         public int priority = 128;
-        [NonSerialized] bool started, paused;
+        [NonSerialized] bool playing, paused;
         [NonSerialized] float origin, held;
 
-        float Elapsed => paused || !started ? held : Time.time - origin;
+        float Elapsed => paused || !playing ? held : Time.time - origin;
         float Position(float elapsed)
         {
             float length = clip ? clip.length : 0f;
@@ -39,12 +39,12 @@ namespace UnityEngine
         public float time
         {
             get => Position(Elapsed);
-            set { if (started && !paused) origin = Time.time - value; else held = value; }
+            set { if (playing && !paused) origin = Time.time - value; else held = value; }
         }
-        public bool isPlaying => started && !paused && clip && isActiveAndEnabled && (loop || Elapsed < clip.length);
-        public void Play() { started = true; paused = false; held = 0f; origin = Time.time; }
-        public void Pause() { if (started && !paused) { held = Elapsed; paused = true; } }
+        public bool isPlaying => playing && !paused && clip && isActiveAndEnabled && (loop || Elapsed < clip.length);
+        public void Play() { playing = true; paused = false; held = 0f; origin = Time.time; }
+        public void Pause() { if (playing && !paused) { held = Elapsed; paused = true; } }
         public void UnPause() { if (paused) { paused = false; origin = Time.time - held; } }
-        public void Stop() { started = paused = false; held = 0f; }
+        public void Stop() { playing = paused = false; held = 0f; }
     }
 }
