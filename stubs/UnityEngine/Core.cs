@@ -13,7 +13,6 @@ namespace UnityEngine
         string objectName = "";
         internal bool destroyed;
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => GetHashCode();
         public override string ToString() => name + " (" + GetType().Name + ")";
         static bool Dead(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
@@ -151,7 +150,6 @@ namespace UnityEngine
             return coroutine;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (var c in Engine.coroutines) if (c.owner == this) c.done = true; }
     }
 
     public sealed class Coroutine
@@ -236,7 +234,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
@@ -252,8 +249,6 @@ namespace UnityEngine
             var v = Quaternion.Inverse(localRotation) * (point - localPosition);
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Transform Find(string path)
         {
             var t = this;
@@ -276,7 +271,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime => 0.02f;
         public static float fixedDeltaTime => 0.02f;
-        public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }

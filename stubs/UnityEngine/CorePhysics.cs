@@ -20,7 +20,6 @@ namespace UnityEngine
             foreach (var (layer, name) in fixedLayers) names[layer] = name;
         }
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -149,7 +148,6 @@ namespace UnityEngine
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public void WakeUp() { }
         public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)

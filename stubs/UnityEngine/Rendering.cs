@@ -51,7 +51,6 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(int[] triangles, int submesh) => subs[submesh] = (int[])triangles.Clone();
         public void SetTriangles(List<int> triangles, int submesh) => subs[submesh] = triangles.ToArray();
-        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
         public void RecalculateBounds()
         {
             if (v.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
@@ -122,7 +121,6 @@ namespace UnityEngine
         public float GetFloat(string name) => props.TryGetValue(name, out var x) && x is float f ? f : 0f;
         public Color GetColor(string name) => props.TryGetValue(name, out var x) && x is Color c ? c : default;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -185,11 +183,6 @@ namespace UnityEngine
             block = new MaterialPropertyBlock();
             foreach (var p in properties.values) block.values[p.Key] = p.Value;
         }
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.Clear();
-            foreach (var p in block.values) dest.values[p.Key] = p.Value;
-        }
         public Bounds bounds
         {
             get
@@ -245,14 +238,6 @@ namespace UnityEngine
         Keyframe[] k;
         public AnimationCurve(params Keyframe[] keys) => k = (Keyframe[])keys.Clone();
         public Keyframe[] keys { get => (Keyframe[])k.Clone(); set => k = (Keyframe[])value.Clone(); }
-        public float Evaluate(float time)
-        {
-            if (k.Length == 0) return 0f;
-            if (time <= k[0].time) return k[0].value;
-            for (int i = 1; i < k.Length; i++)
-                if (time <= k[i].time) return Mathf.Lerp(k[i - 1].value, k[i].value, (time - k[i - 1].time) / (k[i].time - k[i - 1].time));
-            return k[k.Length - 1].value;
-        }
     }
 
     public sealed class ParticleSystemRenderer : Renderer

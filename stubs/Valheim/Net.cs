@@ -40,7 +40,6 @@ public class ZDO
     public bool IsOwner() => m_owner == m_man.GetSessionID();
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     public void Set(string name, long value) => m_values[name] = value;
@@ -49,7 +48,6 @@ public class ZDO
     public void Set(string name, bool value) => m_values[name] = value;
     public void Set(string name, string value) => m_values[name] = value;
     public void Set(string name, Vector3 value) => m_values[name] = value;
-    public void Set(string name, Quaternion value) => m_values[name] = value;
     public void Set(string name, ZDOID value) => m_values[name] = value;
     T Get<T>(string name, T defaultValue) => m_values.TryGetValue(name, out var v) && v is T t ? t : defaultValue;
     public long GetLong(string name, long defaultValue = 0) => Get(name, defaultValue);
@@ -58,7 +56,6 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name, defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name, defaultValue);
     public ZDOID GetZDOID(string name) => Get(name, ZDOID.None);
 }
 
@@ -111,11 +108,8 @@ public class ZPackage
     public void Write(string data) => m_writer.Write(data);
     public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());
 }
@@ -124,17 +118,11 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    readonly Dictionary<string, GameObject> m_namedPrefabs = new Dictionary<string, GameObject>();
     internal static readonly Dictionary<ZDOID, ZNetView> s_instances = new Dictionary<ZDOID, ZNetView>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake()
-    {
-        instance = this;
-        foreach (var prefab in m_prefabs) if (prefab) m_namedPrefabs[prefab.name] = prefab;
-    }
+    public void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
-    public GameObject GetPrefab(string name) => m_namedPrefabs.TryGetValue(name, out var prefab) ? prefab : null;
     public GameObject FindInstance(ZDOID id) => s_instances.TryGetValue(id, out var view) && view && view.IsValid() ? view.gameObject : null;
     public void Destroy(GameObject go)
     {
