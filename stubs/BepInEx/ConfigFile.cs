@@ -23,20 +23,16 @@ public class ConfigDescription
 {
     public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
-    public object[] Tags { get; }
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
     {
-        Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0];
+        Description = description ?? ""; AcceptableValues = acceptableValues;
     }
     public static ConfigDescription Empty { get; } = new ConfigDescription("");
 }
 
 public abstract class AcceptableValueBase
 {
-    public Type ValueType { get; }
-    protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     public abstract string ToDescriptionString();
 }
 
@@ -44,10 +40,9 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
     public T MinValue { get; }
     public T MaxValue { get; }
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+    public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
     public override object Clamp(object value) =>
         MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     public override string ToDescriptionString() =>
         "# Acceptable value range: From " + TomlText.Write(MinValue) + " to " + TomlText.Write(MaxValue);
 }
@@ -101,8 +96,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
     internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
         : base(file, definition, typeof(T), defaultValue, description) { typed = (T)DefaultValue; }
 
-    public event EventHandler SettingChanged;
-
     public T Value
     {
         get => typed;
@@ -111,7 +104,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             value = (T)ClampValue(value);
             if (Equals(typed, value)) return;
             typed = value;
-            SettingChanged?.Invoke(this, EventArgs.Empty);
             ConfigFile.OnSettingChanged();
         }
     }
