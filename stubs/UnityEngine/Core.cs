@@ -161,7 +161,6 @@ namespace UnityEngine
         internal bool Ready() => waitingOn switch
         {
             AsyncOperation operation => operation.isDone,
-            WaitForSeconds wait => Time.time >= wait.until,
             Coroutine other => other.done,
             _ => true
         };
@@ -185,12 +184,6 @@ namespace UnityEngine
     public class AsyncOperation
     {
         public virtual bool isDone => true;
-    }
-
-    public sealed class WaitForSeconds
-    {
-        internal readonly float until;
-        public WaitForSeconds(float seconds) { until = Time.time + seconds; }
     }
 
     public sealed class Transform : Component
@@ -273,13 +266,11 @@ namespace UnityEngine
         public static float fixedDeltaTime => 0.02f;
         public static float realtimeSinceStartup => time;
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Application
     {
         public static string unityVersion => "2022.3.62f1";
-        public static bool isPlaying => true;
     }
 
     /// <summary>The engine's loop, for the host (example/) and tests only.</summary>
@@ -299,7 +290,7 @@ namespace UnityEngine
         {
             for (int i = 0; i < count; i++)
             {
-                Time.time += 0.02f; Time.frameCount++;
+                Time.time += 0.02f;
                 inFrame = true;
                 try
                 {

@@ -60,7 +60,6 @@ namespace UnityEngine
     public class Collision
     {
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public class PhysicsMaterial : Object { }
@@ -104,13 +103,6 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f, height = 2f;
-        protected override Bounds LocalBounds() => new Bounds(center, new Vector3(radius * 2f, Mathf.Max(height, radius * 2f), radius * 2f));
-    }
-
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
@@ -121,7 +113,7 @@ namespace UnityEngine
     public class WheelCollider : Collider
     {
         public Vector3 center;
-        public float radius = 0.5f, motorTorque, brakeTorque, steerAngle, mass = 20f, suspensionDistance = 0.3f;
+        public float radius = 0.5f, motorTorque, brakeTorque, steerAngle;
         public bool isGrounded { get; internal set; }
         protected override Bounds LocalBounds() => new Bounds(center, Vector3.one * radius * 2f);
         public void GetWorldPose(out Vector3 pos, out Quaternion quat)
