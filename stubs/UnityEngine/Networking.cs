@@ -1,5 +1,6 @@
 // Stand-in for Unity (UnityEngine.Networking): web requests for local audio files.
-// A plain stand-in: only file:/// URIs are served, and only WAV headers are decoded (no samples).
+// A plain stand-in: only file:/// URIs are served; a clip's length comes from the WAV header, or from NLayer (MP3)
+// and NVorbis (OGG); no samples are kept.
 using System;
 using System.Buffers.Binary;
 using System.IO;
@@ -64,10 +65,31 @@ namespace UnityEngine.Networking
         internal override string Receive(byte[] bytes)
         {
             base.Receive(bytes);
-            if (type != AudioType.WAV && type != AudioType.UNKNOWN) error = "Cannot decode " + type + " audio";
-            else if (!(audioClip = ReadWav(bytes, Path.GetFileNameWithoutExtension(new Uri(url).LocalPath))))
+            string name = Path.GetFileNameWithoutExtension(new Uri(url).LocalPath);
+            if (type == AudioType.MPEG || type == AudioType.OGGVORBIS)
+            {
+                try { audioClip = type == AudioType.MPEG ? ReadMpeg(bytes, name) : ReadVorbis(bytes, name); }
+                catch (Exception) { audioClip = null; }
+                if (!audioClip) error = "Cannot decode " + type + " audio";
+            }
+            else if (type != AudioType.WAV && type != AudioType.UNKNOWN) error = "Cannot decode " + type + " audio";
+            else if (!(audioClip = ReadWav(bytes, name)))
                 error = type == AudioType.WAV ? "Cannot read the WAV header" : "Unknown audio format";
             return error;
+        }
+
+        // MP3 through NLayer: Length counts bytes of 32-bit float samples over all channels.
+        static AudioClip ReadMpeg(byte[] b, string name)
+        {
+            using var mpeg = new NLayer.MpegFile(new MemoryStream(b));
+            long samples = mpeg.Length / (4L * mpeg.Channels);
+            return samples > 0 && mpeg.SampleRate > 0 ? new AudioClip(name, (int)samples, mpeg.Channels, mpeg.SampleRate) : null;
+        }
+
+        static AudioClip ReadVorbis(byte[] b, string name)
+        {
+            using var vorbis = new NVorbis.VorbisReader(new MemoryStream(b), true);
+            return vorbis.TotalSamples > 0 && vorbis.SampleRate > 0 ? new AudioClip(name, (int)vorbis.TotalSamples, vorbis.Channels, vorbis.SampleRate) : null;
         }
 
         static AudioClip ReadWav(byte[] b, string name)
