@@ -17,6 +17,8 @@ public class AnchorTests
         Assert.True(world.Said("Якорь [F10]: закреплён"));
         Assert.Equal(Rope(anchor), anchor.RopeLength, 2);
         Assert.Equal(anchor.RopeLength, anchor.GetComponent<ConfigurableJoint>().linearLimit.limit);
+        world.Run("wind 2 0", "wait 300", "wind 0 0");
+        Assert.InRange(Rope(anchor), anchor.RopeLength - 1f, anchor.RopeLength + 0.01f);
 
         world.Run("goto 0 0 3", "press F10");
         Assert.True(world.Said("Якорь [F10]: поднимается"));

@@ -102,7 +102,7 @@ public class BalloonTests
     public void PilotFliesAndTheWindDrifts()
     {
         using var world = new World();
-        world.Run("press Pause", "wait 100", "goto 0 0 7", "use balloon_seat_0", "wait 5");
+        world.Run("press Pause", "wait 100", "goto 0 0 7", "use balloon_seat_0", "wait 5", "press F10", "wait 100");
         var balloon = Balloon;
         var zdo = World.Zdo(balloon);
         float ground = balloon.transform.position.y;
@@ -140,7 +140,7 @@ public class BalloonTests
     static float Drift(bool wall)
     {
         using var world = new World();
-        world.Run("press Pause", "wait 50", "wind 1 0");
+        world.Run("press Pause", "wait 50", "goto 0 0 3", "press F10", "wait 100", "wind 1 0");
         var balloon = Balloon;
         if (wall) Box("Wall", balloon.transform.position + new Vector3(-12, 5, 0), new Vector3(1, 20, 20));
         world.Run("wait 400");
@@ -159,7 +159,7 @@ public class BalloonTests
     public void WaterPushesTheBasketUp()
     {
         using var world = new World();
-        world.Run("press Pause", "wait 50", "water 1.5", "wait 200");
+        world.Run("press Pause", "wait 50", "goto 0 0 3", "press F10", "wait 100", "water 1.5", "wait 200");
         Assert.True(Balloon.transform.position.y > 1.3f);
     }
 

@@ -63,8 +63,12 @@ public class CarTests
         world.Run("hold W 100");
         Assert.All(car.wheels, w => Assert.Equal(150f, w.motorTorque));
         Assert.True(Vector3.Dot(car.transform.position - start, car.transform.forward) > 1f);
-        world.Run("hold D 50");
+        float yaw = car.transform.eulerAngles.y;
+        world.Run("hold W D 100");
         Assert.All(car.wheels, w => Assert.Equal(w.transform.localPosition.z > 0 ? 30f : 0f, w.steerAngle));
+        Assert.True(Mathf.DeltaAngle(yaw, car.transform.eulerAngles.y) > 45f);
+        world.Run("hold W A 100");
+        Assert.True(Mathf.DeltaAngle(yaw, car.transform.eulerAngles.y) < 0f);
         var body = car.GetComponent<Rigidbody>();
         float speed = body.linearVelocity.magnitude;
         world.Run("hold W Y 50");

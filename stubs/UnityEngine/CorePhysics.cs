@@ -198,14 +198,26 @@ namespace UnityEngine
                 w.isGrounded = statics.Any(s => s.bounds.Intersects(b) && !Physics.Ignored(w, s));
                 if (!w.isGrounded) continue;
                 var forward = Vector3.ProjectOnPlane(w.Forward, Vector3.up).normalized;
-                force += forward * (w.motorTorque / Mathf.Max(w.radius, 0.01f));
-                float speed = Vector3.Dot(linearVelocity, forward);
+                var at = WheelPoint(w);
+                AddForceAtPosition(forward * (w.motorTorque / Mathf.Max(w.radius, 0.01f)), at);
+                float speed = Vector3.Dot(GetPointVelocity(at), forward);
                 if (w.brakeTorque > 0f && Mathf.Abs(speed) > 0f)
-                    force -= forward * Mathf.Sign(speed) * Mathf.Min(w.brakeTorque / Mathf.Max(w.radius, 0.01f), Mathf.Abs(speed) * mass / wheels.Count / dt);
+                    AddForceAtPosition(-forward * Mathf.Sign(speed) * Mathf.Min(w.brakeTorque / Mathf.Max(w.radius, 0.01f), Mathf.Abs(speed) * mass / wheels.Count / dt), at);
             }
             linearVelocity += ((useGravity ? Physics.gravity : Vector3.zero) + force / mass + acceleration) * dt;
             angularVelocity += (Inertia(torque) + angularAcceleration) * dt;
             force = acceleration = torque = angularAcceleration = Vector3.zero;
+            // Grip: each grounded wheel takes away the sideways speed of its point by an impulse there.
+            foreach (var w in wheels.Where(w => w.isGrounded))
+            {
+                var at = WheelPoint(w);
+                var side = Vector3.Cross(Vector3.up, Vector3.ProjectOnPlane(w.Forward, Vector3.up)).normalized;
+                var arm = at - worldCenterOfMass;
+                float resistance = 1f / mass + Vector3.Dot(Vector3.Cross(Inertia(Vector3.Cross(arm, side)), arm), side);
+                var impulse = side * (-Vector3.Dot(GetPointVelocity(at), side) / resistance);
+                linearVelocity += impulse / mass;
+                angularVelocity += Inertia(Vector3.Cross(arm, impulse));
+            }
             linearVelocity *= 1f / (1f + linearDamping * dt);
             angularVelocity *= 1f / (1f + angularDamping * dt);
             if (angularVelocity.magnitude > maxAngularVelocity) angularVelocity = angularVelocity.normalized * maxAngularVelocity;
@@ -224,6 +236,15 @@ namespace UnityEngine
                     if (s.bounds.Intersects(b) && !Physics.Ignored(mine, s)) lift = Mathf.Max(lift, s.bounds.max.y - b.min.y);
             }
             if (lift > 0f) { position += Vector3.up * lift; if (linearVelocity.y < 0f) linearVelocity.y = 0f; }
+            foreach (var joint in GetComponents<ConfigurableJoint>()) joint.Hold(this);
+        }
+
+        // A wheel pushes at its own place, at the height of the centre of mass.
+        Vector3 WheelPoint(WheelCollider w)
+        {
+            var at = w.transform.TransformPoint(w.center);
+            at.y = worldCenterOfMass.y;
+            return at;
         }
     }
 
@@ -246,6 +267,19 @@ namespace UnityEngine
         public SoftJointLimitSpring linearLimitSpring;
         public JointProjectionMode projectionMode;
         public float projectionDistance = 0.1f;
+
+        // Three Limited linear motions keep the anchor within linearLimit.limit of the connected body's point:
+        // a body past it is moved back and loses its speed away from that point.
+        internal void Hold(Rigidbody body)
+        {
+            if (!connectedBody || xMotion != ConfigurableJointMotion.Limited || yMotion != ConfigurableJointMotion.Limited || zMotion != ConfigurableJointMotion.Limited) return;
+            var away = transform.TransformPoint(anchor) - connectedBody.transform.TransformPoint(connectedAnchor);
+            if (away.magnitude <= linearLimit.limit) return;
+            var outward = away.normalized;
+            body.position -= outward * (away.magnitude - linearLimit.limit);
+            float speed = Vector3.Dot(body.linearVelocity, outward);
+            if (speed > 0f) body.linearVelocity -= outward * speed;
+        }
     }
 
     public static class Physics
