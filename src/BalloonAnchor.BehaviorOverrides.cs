@@ -49,8 +49,6 @@ public sealed class BalloonAnchor : MonoBehaviour
         hitbox = weightObject.AddComponent<SphereCollider>();
         hitbox.radius = .24f; hitbox.center = new Vector3(0f, -.08f, 0f); hitbox.enabled = false;
         weightObject.AddComponent<BalloonAnchorContact>().Anchor = this;
-        foreach (Collider vehicleCollider in GetComponentsInChildren<Collider>())
-            Physics.IgnoreCollision(hitbox, vehicleCollider);
         // Visuals are skipped on a headless server; rope stays null, and LateUpdate then does
         // nothing.
         if (SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null)
@@ -113,6 +111,9 @@ public sealed class BalloonAnchor : MonoBehaviour
         weight.isKinematic = !falling; weight.useGravity = falling;
         if (falling) weight.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
         if (falling) sweepFrom = weight.position;
+        // A collider loses its ignore pairs when it is disabled, so they are registered each time
+        // the hitbox turns on, and the players' refresh runs on the next tick.
+        if (falling) { nextPlayerIgnore = 0f; foreach (Collider vehicleCollider in GetComponentsInChildren<Collider>()) Physics.IgnoreCollision(hitbox, vehicleCollider); }
     }
     private void BeginDrop()
     {

@@ -201,6 +201,8 @@ internal static class BalloonModel
         Mesh mesh = new Mesh();
         Own(mesh);
         mesh.name = "Hrafn_flame_" + index;
+        // One vertex per index may pass the 65535 limit of 16-bit indices.
+        mesh.indexFormat = IndexFormat.UInt32;
         mesh.vertices = flameVertices;
         mesh.normals = flameNormals;
         mesh.uv = flameUv;

@@ -49,7 +49,13 @@ public class BalloonTrunk : MonoBehaviour
         trunk.SetActive(true);
         TryInitialize();
     }
-    void Update() { if (!Ready && !LoadFailed && Container) TryInitialize(); }
+    void Update()
+    {
+        if (!Ready && !LoadFailed && Container) TryInitialize();
+        // A creator who dies respawns as a new Player object; the trunk binds to it and writes its
+        // contents into the new character data.
+        else if (Ready && !character && Player.m_localPlayer && view.GetZDO().GetLong("Dropoff.VehicleMod.Creator", 0L) == Player.m_localPlayer.GetPlayerID()) { character = Player.m_localPlayer; Persist(); }
+    }
     void TryInitialize()
     {
         var player = Player.m_localPlayer;

@@ -132,6 +132,12 @@ public class CarTests
         other.transform.position = new Vector3(0, 0, 3.5f);
         world.As(other, "use VehicleTrunk");
         Assert.False(InventoryGui.IsVisible());
+
+        // A creator who dies comes back as a new Player object, which the trunk then writes to.
+        UnityEngine.Object.Destroy(world.Host.Player.gameObject);
+        var reborn = Player.m_localPlayer = world.Host.AddPlayer("Player", 1);
+        world.Run("wait 1");
+        Assert.StartsWith("1|1|", reborn.m_customData[VehicleTrunk.StorageKey]);
     }
 
     [Theory]
