@@ -157,7 +157,7 @@ public sealed class BalloonBurner : MonoBehaviour
 
     // Heat eases toward the synced value at 1.8 per second, so a jump from 0 to 1 takes about 0.56
     // seconds.
-    heat = Mathf.MoveTowards(heat, Mathf.Clamp01(view.GetZDO().GetFloat("VV.Balloon.BurnerHeat", 0.5f)), Time.deltaTime * 1.8f);
+    heat = Mathf.MoveTowards(heat, Mathf.Clamp01(view.GetZDO().GetFloat(BalloonFlight.HeatKey, 0.5f)), Time.deltaTime * 1.8f);
 
     float t = Time.time;
     // Two sine waves give a flicker of at most plus or minus 8.5 percent around 1.

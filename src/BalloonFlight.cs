@@ -25,7 +25,7 @@ public sealed class BalloonFlight : MonoBehaviour
 
   static string Key(int i) => "VV.Balloon.Seat." + i;
   public bool Valid => view && view.IsValid();
-  public long Creator => Valid ? view.GetZDO().GetLong("Dropoff.VehicleMod.Creator") : 0L;
+  public long Creator => Valid ? view.GetZDO().GetLong(BepInExPlugin.CreatorKey) : 0L;
   public bool SeatOccupied(int i) => Valid && i >= 0 && i < 4 && view.GetZDO().GetZDOID(Key(i)) != ZDOID.None;
 
   void Start()

@@ -54,14 +54,14 @@ public class BalloonTrunk : MonoBehaviour
         if (!Ready && !LoadFailed && Container) TryInitialize();
         // A creator who dies respawns as a new Player object; the trunk binds to it and writes its
         // contents into the new character data.
-        else if (Ready && !character && Player.m_localPlayer && view.GetZDO().GetLong("Dropoff.VehicleMod.Creator", 0L) == Player.m_localPlayer.GetPlayerID()) { character = Player.m_localPlayer; Persist(); }
+        else if (Ready && !character && Player.m_localPlayer && view.GetZDO().GetLong(BepInExPlugin.CreatorKey, 0L) == Player.m_localPlayer.GetPlayerID()) { character = Player.m_localPlayer; Persist(); }
     }
     void TryInitialize()
     {
         var player = Player.m_localPlayer;
         if (!view || !view.IsValid() || !player || !Container || Container.GetInventory() == null) return;
         // Only the balloon's creator can bind and restore the trunk.
-        if (view.GetZDO().GetLong("Dropoff.VehicleMod.Creator", 0L) != player.GetPlayerID()) return;
+        if (view.GetZDO().GetLong(BepInExPlugin.CreatorKey, 0L) != player.GetPlayerID()) return;
         // A character binds to at most one ready trunk, so two balloons never write the same
         // custom-data key.
         if (live.Exists(t => t && t != this && t.Ready && t.character == player)) return;
@@ -131,7 +131,7 @@ public class BalloonTrunk : MonoBehaviour
         {
             var t = __instance.GetComponentInParent<BalloonTrunk>();
             if (!t) return true;
-            __result = t.view && t.view.IsValid() && !t.LoadFailed && t.view.GetZDO().GetLong("Dropoff.VehicleMod.Creator", 0L) == playerID;
+            __result = t.view && t.view.IsValid() && !t.LoadFailed && t.view.GetZDO().GetLong(BepInExPlugin.CreatorKey, 0L) == playerID;
             // Other players are judged only by creator ID. The local player must also wait until
             // the trunk is Ready.
             if (Player.m_localPlayer && playerID == Player.m_localPlayer.GetPlayerID()) __result = __result && t.Ready;

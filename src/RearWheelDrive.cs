@@ -44,7 +44,7 @@ public class RearWheelDrive : MonoBehaviour
         var player = Player.m_localPlayer;
         return player && view && view.IsValid() && player.IsAttached()
             && player.GetAttachPoint() == driverSeat
-            && view.GetZDO().GetLong("Dropoff.VehicleMod.Creator", 0L) == player.GetPlayerID();
+            && view.GetZDO().GetLong(BepInExPlugin.CreatorKey, 0L) == player.GetPlayerID();
     }
     internal void SetMovementInput(Vector3 movement)
     {
@@ -74,10 +74,10 @@ public class RearWheelDrive : MonoBehaviour
                     body.linearVelocity = Vector3.zero; body.angularVelocity = Vector3.zero; }
                 // Lights are stored in the ZDO, so every client shows the same headlight state
                 // below.
-                if (light) view.GetZDO().Set("Dropoff.VehicleMod.Lights", !view.GetZDO().GetBool("Dropoff.VehicleMod.Lights", false));
+                if (light) view.GetZDO().Set(BepInExPlugin.LightsKey, !view.GetZDO().GetBool(BepInExPlugin.LightsKey, false));
             }
         }
-        if (headlights) headlights.gameObject.SetActive(view.GetZDO().GetBool("Dropoff.VehicleMod.Lights", false));
+        if (headlights) headlights.gameObject.SetActive(view.GetZDO().GetBool(BepInExPlugin.LightsKey, false));
         for (int i = 0; i < wheels.Length; i++)
         {
             var visual = wheelVisuals[i];

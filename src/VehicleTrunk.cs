@@ -63,7 +63,7 @@ public class VehicleTrunk : MonoBehaviour
         if (!Ready && !LoadFailed && Container) TryInitialize();
         // A creator who dies respawns as a new Player object; the trunk binds to it and writes its
         // contents into the new character data.
-        else if (Ready && !character && Player.m_localPlayer && view.GetZDO().GetLong("Dropoff.VehicleMod.Creator", 0L) == Player.m_localPlayer.GetPlayerID()) { character = Player.m_localPlayer; Persist(); }
+        else if (Ready && !character && Player.m_localPlayer && view.GetZDO().GetLong(BepInExPlugin.CreatorKey, 0L) == Player.m_localPlayer.GetPlayerID()) { character = Player.m_localPlayer; Persist(); }
     }
 
     private void TryInitialize()
@@ -72,7 +72,7 @@ public class VehicleTrunk : MonoBehaviour
         if (!view || !view.IsValid() || !player || !Container || Container.GetInventory() == null) return;
         // Only the creator's client restores the trunk; other clients never load or persist
         // contents.
-        if (view.GetZDO().GetLong("Dropoff.VehicleMod.Creator", 0L) != player.GetPlayerID()) return;
+        if (view.GetZDO().GetLong(BepInExPlugin.CreatorKey, 0L) != player.GetPlayerID()) return;
         // A character binds to at most one ready trunk, so two vehicles cannot both write the same
         // StorageKey.
         if (live.Any(t => t && t != this && t.Ready && t.character == player)) return;
@@ -175,7 +175,7 @@ public class VehicleTrunk : MonoBehaviour
             VehicleTrunk trunk = __instance.GetComponentInParent<VehicleTrunk>();
             if (!trunk) return true;
             __result = trunk.view && trunk.view.IsValid() && !trunk.LoadFailed &&
-                trunk.view.GetZDO().GetLong("Dropoff.VehicleMod.Creator", 0L) == playerID;
+                trunk.view.GetZDO().GetLong(BepInExPlugin.CreatorKey, 0L) == playerID;
             // The local creator is also refused until restore finishes, so the trunk cannot be
             // opened while it is still empty.
             if (Player.m_localPlayer && playerID == Player.m_localPlayer.GetPlayerID()) __result = __result && trunk.Ready;
