@@ -58,7 +58,7 @@ public sealed class BalloonFlight : MonoBehaviour
       // Heat is read back from the shared ZDO so burner state carries over when ownership moves to
       // another peer.
       heat = Mathf.Clamp01(view.GetZDO().GetFloat(HeatKey, 0.5f));
-      wind = EnvMan.instance ? EnvMan.instance.GetWindForce() * 0.18f * Mathf.Clamp(BepInExPlugin.BalloonWindScale.Value, 0f, 2f) : Vector3.zero;
+      wind = EnvMan.instance ? EnvMan.instance.GetWindForce() * BalloonMotion.WindSpeed * Mathf.Clamp(BepInExPlugin.BalloonWindScale.Value, 0f, 2f) : Vector3.zero;
       wind.y = 0f;
     }
     wasOwner = owner;
@@ -225,9 +225,9 @@ public sealed class BalloonFlight : MonoBehaviour
     // set ahead by 0.6 s of current vertical speed so the burner eases to a stop instead of
     // snapping back to the release height.
     if (Mathf.Abs(cmd.y) > .01f) { climbing = true; holdHeight = body.position.y; } else if (climbing) { holdHeight = body.position.y + body.linearVelocity.y * .6f; climbing = false; }
-    throttle = BalloonMotion.Approach(throttle, cmd.z, .8f * delta);
+    throttle = BalloonMotion.Approach(throttle, cmd.z, BalloonMotion.ThrottleRate * delta);
     heat = BalloonMotion.Approach(heat, BalloonMotion.BurnerTarget(cmd.y, holdHeight - body.position.y, body.linearVelocity.y), .28f * delta);
-    Vector3 target = EnvMan.instance ? EnvMan.instance.GetWindForce() * .18f * Mathf.Clamp(BepInExPlugin.BalloonWindScale.Value, 0f, 2f) : Vector3.zero;
+    Vector3 target = EnvMan.instance ? EnvMan.instance.GetWindForce() * BalloonMotion.WindSpeed * Mathf.Clamp(BepInExPlugin.BalloonWindScale.Value, 0f, 2f) : Vector3.zero;
     target.y = 0f;
     // The shelter raycast runs twice a second; it casts upwind from 5.8 above the origin, and any
     // hit within 18 that is not part of this balloon cuts wind to 20%.
@@ -245,7 +245,7 @@ public sealed class BalloonFlight : MonoBehaviour
     Vector3 relative = wind - body.linearVelocity; relative.y = 0f;
     Vector3 drag = relative.sqrMagnitude > 1e-6f ? relative.normalized * BalloonMotion.WindDrag(relative.magnitude) : Vector3.zero;
     Vector3 forward = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
-    body.AddForce(drag + forward * (throttle * 4f), ForceMode.Acceleration);
+    body.AddForce(drag + forward * (throttle * BalloonMotion.Thrust), ForceMode.Acceleration);
     // Lift first cancels gravity, so heat and vertical speed alone decide net vertical
     // acceleration.
     float lift = -Physics.gravity.y + BalloonMotion.VerticalAcceleration(heat, body.linearVelocity.y);

@@ -59,7 +59,7 @@ internal static class BalloonMotion
         // Holding down still leaves 0.12 heat, not zero, so descent stays gentle.
         if (Math.Abs(vertical) > 0.01f) return vertical > 0f ? 1f : 0.12f;
         // At rest with 2 m of error and no vertical speed: 0.5+0.16=0.66, kept within 0.22..0.8.
-        return Math.Max(0.22f, Math.Min(ThrottleRate, 0.5f + altitudeError * 0.08f - verticalSpeed * 0.04f));
+        return Math.Max(0.22f, Math.Min(0.8f, 0.5f + altitudeError * 0.08f - verticalSpeed * 0.04f));
     }
 
     /// <summary>Heated air is lighter than surrounding air; vertical speed
