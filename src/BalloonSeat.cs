@@ -11,9 +11,9 @@ public sealed class BalloonSeat : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText()
     {
         var f = Flight;
-        var b = f ? f.GetComponent<BalloonAnchor>() : null;
+        var anchor = f ? f.GetComponent<BalloonAnchor>() : null;
         return GetHoverName() + (f && f.SeatOccupied(Index) ? "\nЗанято" : "\n[<color=yellow><b>$KEY_Use</b></color>] Сесть")
-            + (Index == 0 ? "\nWASD — полёт · Page Up / Down — высота" + (b ? "\n" + b.StatusText() : "") : "")
+            + (Index == 0 ? "\nWASD — полёт · Page Up / Down — высота" + (anchor ? "\n" + anchor.StatusText() : "") : "")
             + "\nПробел — встать";
     }
     public float GetHoverOffset() => 0f;

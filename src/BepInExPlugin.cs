@@ -176,7 +176,7 @@ public class BepInExPlugin : BaseUnityPlugin
     internal static ConfigEntry<KeyCode> LightKey;
     internal static ConfigEntry<KeyCode> DespawnKey;
     public static GameObject VehiclePrefab { get; private set; }
-    GameObject spawnedPrefab;
+    GameObject spawnedVehicle;
     AssetBundle bundle;
     GameObject templateRoot;
     static BepInExPlugin instance;
@@ -303,29 +303,29 @@ public class BepInExPlugin : BaseUnityPlugin
         var pos = player.transform.position + player.transform.forward * 5 + Vector3.up * 4;
         // The -90 degree yaw lines the model's forward axis up with the player's facing.
         var rot = player.transform.rotation * Quaternion.Euler(0, -90, 0);
-        if (!spawnedPrefab) spawnedPrefab = FindOwnedVehicle(player.GetPlayerID());
-        if (!spawnedPrefab)
+        if (!spawnedVehicle) spawnedVehicle = FindOwnedVehicle(player.GetPlayerID());
+        if (!spawnedVehicle)
         {
-            spawnedPrefab = Instantiate(VehiclePrefab, pos, rot);
-            spawnedPrefab.GetComponent<ZNetView>().GetZDO().Set(CreatorKey, player.GetPlayerID());
-            var piece = spawnedPrefab.GetComponent<Piece>();
+            spawnedVehicle = Instantiate(VehiclePrefab, pos, rot);
+            spawnedVehicle.GetComponent<ZNetView>().GetZDO().Set(CreatorKey, player.GetPlayerID());
+            var piece = spawnedVehicle.GetComponent<Piece>();
             if (piece) piece.SetCreator(player.GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
-            return spawnedPrefab;
+            return spawnedVehicle;
         }
 
         // Recalling with anyone seated would move them with the car, so an occupied car stays
         // where it is.
         foreach (var user in Player.GetAllPlayers())
-            if (user.IsAttached() && user.GetAttachPoint() && user.GetAttachPoint().IsChildOf(spawnedPrefab.transform))
-            { player.Message(MessageHud.MessageType.Center, "Vehicle is occupied"); return spawnedPrefab; }
-        var vehicleNv = spawnedPrefab.GetComponent<ZNetView>();
+            if (user.IsAttached() && user.GetAttachPoint() && user.GetAttachPoint().IsChildOf(spawnedVehicle.transform))
+            { player.Message(MessageHud.MessageType.Center, "Vehicle is occupied"); return spawnedVehicle; }
+        var vehicleNv = spawnedVehicle.GetComponent<ZNetView>();
         // Ownership is claimed before the body is moved, so this client is the one writing the new
         // position into the ZDO.
         vehicleNv.ClaimOwnership();
-        var body = spawnedPrefab.GetComponent<Rigidbody>();
+        var body = spawnedVehicle.GetComponent<Rigidbody>();
         body.position = pos; vehicleNv.GetZDO().SetPosition(pos);
         body.rotation = rot; body.linearVelocity = Vector3.zero; body.angularVelocity = Vector3.zero; body.WakeUp();
-        return spawnedPrefab;
+        return spawnedVehicle;
     }
 
     static GameObject FindOwnedVehicle(long creator)
@@ -342,19 +342,19 @@ public class BepInExPlugin : BaseUnityPlugin
     {
         var player = Player.m_localPlayer;
         if (!player || !ZNetScene.instance) return false;
-        if (!spawnedPrefab) spawnedPrefab = FindOwnedVehicle(player.GetPlayerID());
-        if (!spawnedPrefab) return false;
+        if (!spawnedVehicle) spawnedVehicle = FindOwnedVehicle(player.GetPlayerID());
+        if (!spawnedVehicle) return false;
 
         foreach (var user in Player.GetAllPlayers())
-            if (user.IsAttached() && user.GetAttachPoint() && user.GetAttachPoint().IsChildOf(spawnedPrefab.transform))
+            if (user.IsAttached() && user.GetAttachPoint() && user.GetAttachPoint().IsChildOf(spawnedVehicle.transform))
             { player.Message(MessageHud.MessageType.Center, "Сначала все должны выйти из машины"); return false; }
         // Trunk contents are saved before the object is destroyed, because they would be lost with
         // the object afterwards.
-        var trunk = spawnedPrefab.GetComponent<VehicleTrunk>(); if (trunk) trunk.CloseAndPersist();
+        var trunk = spawnedVehicle.GetComponent<VehicleTrunk>(); if (trunk) trunk.CloseAndPersist();
         // Ownership is claimed so this client is allowed to destroy the networked object.
-        spawnedPrefab.GetComponent<ZNetView>().ClaimOwnership();
-        ZNetScene.instance.Destroy(spawnedPrefab);
-        spawnedPrefab = null;
+        spawnedVehicle.GetComponent<ZNetView>().ClaimOwnership();
+        ZNetScene.instance.Destroy(spawnedVehicle);
+        spawnedVehicle = null;
         return true;
     }
 

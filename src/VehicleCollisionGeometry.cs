@@ -12,7 +12,7 @@ internal static class VehicleCollisionGeometry
     internal static Bounds GetPartBounds(Transform root, string part)
     {
         // Bounds are in root-local space. A part with no usable vertices throws.
-        bool first = false; Bounds b = default(Bounds);
+        bool found = false; Bounds b = default(Bounds);
         foreach (var mf in root.GetComponentsInChildren<MeshFilter>(true))
         {
             if (mf.name != part || !mf.sharedMesh) continue;
@@ -23,11 +23,11 @@ internal static class VehicleCollisionGeometry
             foreach (var v in mf.sharedMesh.vertices)
             {
                 var local = root.InverseTransformPoint(mf.transform.TransformPoint(v));
-                if (!first) { b = new Bounds(local, Vector3.zero); first = true; }
+                if (!found) { b = new Bounds(local, Vector3.zero); found = true; }
                 else b.Encapsulate(local);
             }
         }
-        if (!first) throw new InvalidOperationException("Original car mesh not found: " + part);
+        if (!found) throw new InvalidOperationException("Original car mesh not found: " + part);
         return b;
     }
 

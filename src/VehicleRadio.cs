@@ -131,13 +131,13 @@ public sealed class VehicleRadio : MonoBehaviour
         // and a key held while sitting down does not fire as a fresh press.
         bool togglePressed = BepInExPlugin.Pressed(toggleKey.Value, ref toggleHeld);
         bool nextPressed = BepInExPlugin.Pressed(nextKey.Value, ref nextHeld);
-        bool input = InVehicle();
+        bool inVehicle = InVehicle();
         // This message fires only on the frame the player becomes seated, not on every frame while
         // seated.
-        if (input && !wasInVehicle)
+        if (inVehicle && !wasInVehicle)
             Notify("Radio X: " + (IsEnabled ? "включено" : "выключено") + " [" + toggleKey.Value + "] · Следующая [" + nextKey.Value + "]");
-        wasInVehicle = input;
-        if (input && !BepInExPlugin.InputBlocked())
+        wasInVehicle = inVehicle;
+        if (inVehicle && !BepInExPlugin.InputBlocked())
         {
             if (togglePressed)
             {
