@@ -1,5 +1,5 @@
 /// <summary>
-/// The numeric values are explicit, which suggests they are stored or compared as integers.
+/// The numeric values are explicit because the mode is stored in the ZDO as an integer.
 /// </summary>
 internal enum BalloonAnchorMode
 {

@@ -61,7 +61,7 @@ public class BepInExPlugin : BaseUnityPlugin
             BalloonPrefab = new GameObject(BalloonPrefabName);
             // The template stays inactive while components are added, so none of their Awake
             // methods run on the template itself. It also sits under the inactive templateRoot, so
-            // it is still inactive in the hierarchy after line 91.
+            // it is still inactive in the hierarchy after BalloonPrefab.SetActive(true) below.
             BalloonPrefab.SetActive(false);
             BalloonPrefab.transform.SetParent(templateRoot.transform, false);
             BalloonPrefab.layer = LayerMask.NameToLayer("piece"); BalloonModel.Build(BalloonPrefab);
@@ -112,7 +112,7 @@ public class BepInExPlugin : BaseUnityPlugin
         if (BalloonSpawnKey == null || BalloonDespawnKey == null) return;
         // Both keys are sampled before any early return, so the held state follows the key on
         // every frame. Without this, a key held while input is blocked would count as a fresh
-        // press once the block ends. Lines 252 and 253 do the same for the car.
+        // press once the block ends. Update does the same for the car.
         var spawn = Pressed(BalloonSpawnKey.Value, ref balloonSpawnHeld);
         var despawn = Pressed(BalloonDespawnKey.Value, ref balloonDespawnHeld);
         if (!BalloonPrefab || !ZNetScene.instance || InputBlocked() || (!spawn && !despawn)) return;
@@ -210,7 +210,7 @@ public class BepInExPlugin : BaseUnityPlugin
             templateRoot = new GameObject("ValheimVehicle_Templates");
             templateRoot.SetActive(false); DontDestroyOnLoad(templateRoot);
             // The copy is made under the inactive root so its scripts do not start. Its name is
-            // reset to the asset name, dropping "(Clone)", so the name lookup at line 351 and the
+            // reset to the asset name, dropping "(Clone)", so the name lookup in RegisterVehicle and the
             // scene's prefab lookup by name can match it.
             VehiclePrefab = Instantiate(orig, templateRoot.transform, false);
             VehiclePrefab.name = orig.name;
@@ -222,7 +222,7 @@ public class BepInExPlugin : BaseUnityPlugin
             // The seats are flagged as being in a ship so sitting works on a moving body.
             foreach (var seat in VehiclePrefab.GetComponentsInChildren<Chair>(true)) seat.m_inShip = true;
             VehiclePrefab.AddComponent<VehicleTrunk>();
-            // This must run after templateRoot is created at line 187, because the balloon
+            // This must run after templateRoot is created above, because the balloon
             // template is parented to it.
             InitializeBalloon();
             harmony.PatchAll(typeof(BepInExPlugin).Assembly);
@@ -412,7 +412,7 @@ public class BepInExPlugin : BaseUnityPlugin
                 .Select(name => __instance.m_prefabs.Find(p => p && p.name == name))
                 .Where(p => p).Select(p => new EffectList.EffectData { m_prefab = p }).ToArray();
             // ZNetScene.Awake runs again for each new scene, so the prefab is added only when it
-            // is not already present. Line 33 guards the balloon in the same way.
+            // is not already present. RegisterBalloon guards the balloon in the same way.
             if (!existing) __instance.m_prefabs.Add(VehiclePrefab);
         }
     }
