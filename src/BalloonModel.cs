@@ -15,11 +15,11 @@ internal static class BalloonModel
     internal static readonly Dictionary<string, Bounds> Anchors = new Dictionary<string, Bounds>();
     internal static readonly Dictionary<string, Material> Materials = new Dictionary<string, Material>();
     internal static void Own(UnityEngine.Object resource) { resources.Add(resource); }
-    internal static void Build(UnityEngine.GameObject root)
+    internal static void Build(GameObject root)
     {
         // A headless device (Null) still parses every byte so the stream stays aligned, but
         // creates no materials, textures or renderers.
-        bool renderAssets = SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null;
+        bool renderAssets = SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null;
         Shader shader = Shader.Find("Standard");
         // Fallback takes a shader from the vehicle prefab that has _MainTex and _Color. The last
         // matching material found wins.
@@ -121,7 +121,7 @@ internal static class BalloonModel
             for (int sub = 0; sub < submeshCount; sub++)
             {
                 // The cap of 750000 indices allows at most 250000 triangles per submesh.
-                int[] triangles = new int[Count(reader, 50000 * 15)];
+                int[] triangles = new int[Count(reader, 250000 * 3)];
                 if (triangles.Length % 3 != 0) throw new InvalidDataException("Invalid triangle list.");
                 for (int i = 0; i < triangles.Length; i++)
                 {
